@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
-using PelsaLin.LitJson;
+using LitJson;
 
 namespace PelsaLin
 {
