@@ -191,6 +191,12 @@ namespace PelsaLin
             XmlDocument doc = new XmlDocument();
             doc.Load("Data.xml");
             XmlNodeList list = doc.GetElementsByTagName("user");
+            //还没有用户时，由SetCurSignUser新建user节点
+            if (list.Count == 0)
+            {
+                SetCurSignUser(ucode, pwd);
+                return;
+            }
             XmlNode val = list[0];
             val.Attributes["code"].Value = ucode;
             val.Attributes["pwd"].Value = pwd;
