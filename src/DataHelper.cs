@@ -107,9 +107,9 @@ namespace PelsaLin
                 XmlNode old = doc.SelectSingleNode(string.Format("/smdroot/list/app[@start='1']", name));
                 if (old != null)
                 {
-                    XmlElement oldHero = (XmlElement)old;
-                    oldHero.SetAttribute("start", "0");
-                    oldHero.SetAttribute("date0", date0);
+                    XmlElement oldStartApp = (XmlElement)old;
+                    oldStartApp.SetAttribute("start", "0");
+                    oldStartApp.SetAttribute("date0", date0);
                 }
             }
             //先从配置文件根据名称查找节点
@@ -120,14 +120,14 @@ namespace PelsaLin
                 xn = doc.CreateElement("app");
                 appRoot.AppendChild(xn);
             }
-            XmlElement herlNode = (XmlElement)xn;
-            herlNode.SetAttribute("name", name);
-            herlNode.SetAttribute("url", url);
-            herlNode.SetAttribute("aztid", aztid);
-            herlNode.SetAttribute("acode", acode);
-            herlNode.SetAttribute("apwd", apwd);
-            herlNode.SetAttribute("date0", date0);
-            herlNode.SetAttribute("start", start);
+            XmlElement appNode = (XmlElement)xn;
+            appNode.SetAttribute("name", name);
+            appNode.SetAttribute("url", url);
+            appNode.SetAttribute("aztid", aztid);
+            appNode.SetAttribute("acode", acode);
+            appNode.SetAttribute("apwd", apwd);
+            appNode.SetAttribute("date0", date0);
+            appNode.SetAttribute("start", start);
             doc.Save("Data.xml");
         }
         //获取门户服务器api地址
@@ -248,14 +248,14 @@ namespace PelsaLin
                 xn = doc.CreateElement("app");
                 appRoot.AppendChild(xn);
             }
-            XmlElement herlNode = (XmlElement)xn;
-            herlNode.SetAttribute("name", name);
-            herlNode.SetAttribute("url", url);
-            herlNode.SetAttribute("aztid", aztid);
-            herlNode.SetAttribute("acode", acode);
-            herlNode.SetAttribute("apwd", apwd);
-            herlNode.SetAttribute("date0", date0);
-            herlNode.SetAttribute("start", start);
+            XmlElement appNode = (XmlElement)xn;
+            appNode.SetAttribute("name", name);
+            appNode.SetAttribute("url", url);
+            appNode.SetAttribute("aztid", aztid);
+            appNode.SetAttribute("acode", acode);
+            appNode.SetAttribute("apwd", apwd);
+            appNode.SetAttribute("date0", date0);
+            appNode.SetAttribute("start", start);
         }
 
         public void updateClientData(JsonData items)
@@ -284,15 +284,15 @@ namespace PelsaLin
             {
                 XmlNode xn = (XmlNode)item;
                 string vdate = xn.Attributes["date0"].Value;
-                DateTime dbVdit = Convert.ToDateTime(vdate);
-                if (dbVdit > dt0)
+                DateTime appDate = Convert.ToDateTime(vdate);
+                if (appDate > dt0)
                 {
                     newlist.Add(xn);
                 }
             }
 
             //转换成hashtable返回
-            List<Hashtable> Iblist = new List<Hashtable>();
+            List<Hashtable> newApps = new List<Hashtable>();
             foreach (XmlNode xn in newlist)
             {
                 XmlNode x = xn;
@@ -305,23 +305,23 @@ namespace PelsaLin
                 oneApp["acode"] = x.Attributes["acode"].Value;
                 oneApp["apwd"] = x.Attributes["apwd"].Value;
                 oneApp["date0"] = x.Attributes["date0"].Value;
-                Iblist.Add(oneApp);
+                newApps.Add(oneApp);
             }
-            return Iblist;
+            return newApps;
         }
         //手机增加对当前登陆用户的缓存
         public string ReadCurUserInfor()
         {
-            StreamReader m_reader = new StreamReader("logUser.json");
-            string json = m_reader.ReadToEnd();
-            m_reader.Close();
+            StreamReader reader = new StreamReader("logUser.json");
+            string json = reader.ReadToEnd();
+            reader.Close();
             return json;
         }
         public void WriteCurUserInfor(string cont)
         {
-            StreamWriter m_writer = new StreamWriter("logUser.json", false);
-            m_writer.Write(cont);
-            m_writer.Close();
+            StreamWriter writer = new StreamWriter("logUser.json", false);
+            writer.Write(cont);
+            writer.Close();
         }
     }
 }
