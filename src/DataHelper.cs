@@ -104,7 +104,7 @@ namespace PelsaLin
             //清除以前的启动应用标记
             if (start == "1")
             {
-                XmlNode old = doc.SelectSingleNode(string.Format("/smdroot/list/app[@start='1']", name));
+                XmlNode old = doc.SelectSingleNode("/smdroot/list/app[@start='1']");
                 if (old != null)
                 {
                     XmlElement oldStartApp = (XmlElement)old;
@@ -215,16 +215,14 @@ namespace PelsaLin
         public void setLasterUpdateTime(ref XmlDocument doc)
         {
             XmlNode xn = doc.SelectSingleNode("/smdroot/updatetime");
-            XmlElement xe = (XmlElement)xn;
-            xe.InnerText = DateTime.Now.ToString();
+            xn.InnerText = DateTime.Now.ToString();
         }
         public void setLasterUpdateTime()
         {
             XmlDocument doc = new XmlDocument();
             doc.Load("Data.xml");
             XmlNode xn = doc.SelectSingleNode("/smdroot/updatetime");
-            XmlElement xe = (XmlElement)xn;
-            xe.InnerText = DateTime.Now.ToString();
+            xn.InnerText = DateTime.Now.ToString();
             doc.Save("Data.xml");
         }
 
@@ -279,10 +277,9 @@ namespace PelsaLin
             doc.Load("Data.xml");
             List<XmlNode> newlist = new List<XmlNode>();
             //比较更新时间，取增加和被修改的数据
-            XmlNodeList list = doc.SelectNodes(string.Format("/smdroot/list/app"));
-            foreach (var item in list)
+            XmlNodeList list = doc.SelectNodes("/smdroot/list/app");
+            foreach (XmlNode xn in list)
             {
-                XmlNode xn = (XmlNode)item;
                 string vdate = xn.Attributes["date0"].Value;
                 DateTime appDate = Convert.ToDateTime(vdate);
                 if (appDate > dt0)
@@ -293,9 +290,8 @@ namespace PelsaLin
 
             //转换成hashtable返回
             List<Hashtable> newApps = new List<Hashtable>();
-            foreach (XmlNode xn in newlist)
+            foreach (XmlNode x in newlist)
             {
-                XmlNode x = xn;
                 Hashtable oneApp = new Hashtable();
                 oneApp["cname"] = x.Attributes["name"].Value;
                 oneApp["http"] = x.Attributes["url"].Value;
